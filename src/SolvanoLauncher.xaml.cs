@@ -32,12 +32,12 @@ namespace BralaRo
 
                 // With no saved language, the user must pick one before any other window opens;
                 // cancelling the picker ends startup.
-                if (Global.Settings.Language.Equals(SolvanoLanguage.EMPTY))
+                if (Global.Settings.Language.Equals(SolvanoSettings.Translation.None))
                 {
                     SolvanoSelectLanguageWindow cmslw = new SolvanoSelectLanguageWindow();
                     cmslw.ShowDialog();
 
-                    if (Global.Settings.Language.Equals(SolvanoLanguage.EMPTY))
+                    if (Global.Settings.Language.Equals(SolvanoSettings.Translation.None))
                     {
                         this.Close(); return;
                     }

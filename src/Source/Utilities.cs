@@ -20,7 +20,7 @@ namespace BralaRo.Source
         /// </summary>
         /// <param name="Unformatted">Intero da formattare</param>
         /// <returns>Numero formattato in una stringa contenente 2 decimali</returns>
-        public static string FormatToCurrency(int Unformatted)
+        public static string FormatToCurrency(this int Unformatted)
         {
             // Amount is in hundredths, so 1250 gives "12.50". The float multiply and ToString use
             // the current culture, so the separator may be a comma.
