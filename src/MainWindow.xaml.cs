@@ -33,6 +33,7 @@ namespace BralaRo
                 Grid_SolvanoDisconnected.Visibility = Visibility.Hidden;
             }
 
+            DataContext = Global.Settings;
             BralaRo.GuiTranslation.SolvanoSettingWindow lang = new GuiTranslation.SolvanoSettingWindow();
 
             Cb_PaymentEncrypted.Content = lang.Cb_StrPaymentEncrypted;
@@ -42,6 +43,7 @@ namespace BralaRo
             Cb_NotDispensedWindow.Content = lang.Cb_StrNotifyNotDispensed;
             Cb_DeleteSubtotaleAtPaidAmount.Content = lang.Cb_StrDeleteSubtotaleBeforeDispensing;
             Cb_NotificationCenter.Content = lang.Cb_StrNotifyCenter;
+            Cb_DeleteAnnullaAtTransactionEnd.Content = lang.Cb_DeleteAnnullaAtTransactionEnd;
             Btn_SelectFolderContent.Text = lang.Btn_SelectFolder;
             Btn_AnnullaContent.Text = lang.Btn_Cancel;
             Btn_SalvaContent.Text = lang.Btn_Save;

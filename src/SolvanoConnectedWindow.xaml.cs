@@ -28,6 +28,7 @@ namespace BralaRo
         {
             // Reset on every load, so the confirmation prompt is back on for a normal close.
             this.closeCall = false;
+            Global.DeviceDisconnected = false;
 
             //Posizionamento della finestra in basson a destra
             Rect rect = SystemParameters.WorkArea;
@@ -50,6 +51,7 @@ namespace BralaRo
             this.Lbl_Status.Content = guiTranslation.Lbl_Status;
             this.Btn_SettingsContent.Text = guiTranslation.Btn_Settings;
             this.Btn_DisconnectContent.Text = guiTranslation.Btn_Disconnect;
+            this.Lbl_IpAddress.Content = Global.Settings.IpAddress;
         }
 
         private void Window_Closing(object sender, System.ComponentModel.CancelEventArgs e)
@@ -59,7 +61,7 @@ namespace BralaRo
             {
                 GuiTranslation.SolvanoConnectedWindow guiTranslation = new GuiTranslation.SolvanoConnectedWindow();
 
-                if (MessageBox.Show("Sei sicuro?", "Solvano", MessageBoxButton.YesNo) == MessageBoxResult.No)
+                if (MessageBox.Show(guiTranslation.QuestionClosing, "Solvano", MessageBoxButton.YesNo) == MessageBoxResult.No)
                 {
                     e.Cancel = true;
                     return;
@@ -94,6 +96,7 @@ namespace BralaRo
 
             // Must be set before Close so that Window_Closing skips the prompt.
             this.closeCall = true;
+            Global.DeviceDisconnected = true;
             //Show finestra ricerca
             SolvanoSearching connect = new SolvanoSearching();
             connect.Show();
