@@ -31,8 +31,8 @@ namespace BralaRo.Source
         private bool transactionOpen, disposed;
         private int docNumber;
         /// <summary>
-        /// Last write time of the subtotale.txt that started the last command; the several events
-        /// of one write start it once.
+        /// Last write time of the last subtotale.txt read, so that the several events of one
+        /// write are dealt with once.
         /// </summary>
         private DateTime lastSubtotale;
 
@@ -51,7 +51,7 @@ namespace BralaRo.Source
             fileWatcher = null;
             command = new SolvanoCommand(Global.Settings.DeviceIp, 50100);
 
-            if (!System.IO.Directory.Exists(Global.Settings.Directory))
+            if (!Directory.Exists(Global.Settings.Directory))
                 LogWriter.Writelog("Directory not found: " + Global.Settings.Directory);
             else
             {
@@ -156,6 +156,7 @@ namespace BralaRo.Source
                     return;
                 }
                 int amount = (int)Math.Round(euros * 100);
+                lastSubtotale = written;
 
                 if (Global.Settings.BlockCoinRecycleHigh > 0 && CoinRecycleLevel() >= Global.Settings.BlockCoinRecycleHigh)
                 {
@@ -188,7 +189,6 @@ namespace BralaRo.Source
                     LogWriter.Writelog("Start command failed");
                     return;
                 }
-                lastSubtotale = written;
                 transactionOpen = true;
                 new Thread(() => PollTransaction(FullPath)) { IsBackground = true }.Start();
             }
