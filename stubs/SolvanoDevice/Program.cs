@@ -16,12 +16,12 @@ IReadOnlyDictionary<int, int> coins = SolvanoDevice.DefaultCoins, notes = Solvan
 for (int i = 0; i + 1 < args.Length; i += 2)
 {
     // Channels are written as value=level, the value in hundredths.
-    Dictionary<int, int> channels = args[i + 1].Split(',').Select(c => c.Split('=')).ToDictionary(c => int.Parse(c[0]), c => int.Parse(c[1]));
+    Func<Dictionary<int, int>> channels = () => args[i + 1].Split(',').Select(c => c.Split('=')).ToDictionary(c => int.Parse(c[0]), c => int.Parse(c[1]));
     switch (args[i])
     {
         case "--key": key = args[i + 1]; break;
-        case "--coins": coins = channels; break;
-        case "--notes": notes = channels; break;
+        case "--coins": coins = channels(); break;
+        case "--notes": notes = channels(); break;
     }
 }
 
