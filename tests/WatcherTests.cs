@@ -233,9 +233,18 @@ namespace BralaRo.Tests
         [Fact]
         public void LogWriterWritesTheDaysFile()
         {
-            string message = "log check " + Guid.NewGuid();
-            LogWriter.Writelog(message);
-            Till.WaitFor(() => Till.Log().Contains(message));
+            string run = "log check " + Guid.NewGuid();
+            Thread[] threads = Enumerable.Range(0, 8).Select(t => new Thread(() =>
+            {
+                for (int i = 0; i < 500; i++)
+                    LogWriter.Writelog(run + " " + t + "-" + i + ".");
+            })).ToArray();
+            foreach (Thread thread in threads) thread.Start();
+            foreach (Thread thread in threads) thread.Join();
+
+            Func<List<string>> logged = () => Till.Log().Split('\n').Where(l => l.Contains(run)).Select(l => l.Substring(l.IndexOf(run))).ToList();
+            Till.WaitFor(() => logged().Distinct().Count() == 4000);
+            Assert.Equal(4000, logged().Count);
         }
 
         [Fact]

@@ -44,9 +44,20 @@ namespace BralaRo.Source
                 // midnight keeps writing to the previous day's file until the queue empties.
                 string FileName = DateTime.Now.ToString("yyyy-MM-dd") + ".txt";
                 StreamWriter file;
+                string message;
                 //Fin quando ci sono dati li scrivo
-                while (queueList.Count > 0)
+                while (true)
                 {
+                    // The thread ends under the lock, so a message added after this check starts a new one.
+                    lock (queueList)
+                    {
+                        if (queueList.Count == 0)
+                        {
+                            mainThread = null;
+                            return;
+                        }
+                        message = queueList[0];
+                    }
                     //Se il log file non esiste lo creo
                     if (!File.Exists(Folder + "//" + FileName))
                     {
@@ -67,11 +78,11 @@ namespace BralaRo.Source
                         file = File.AppendText(Folder + "//" + FileName);
                     }
                     //Scrivo il messaggio preceduto da data e ora
-                    file.WriteLine(DateTime.Now.ToString("dd/MM/yyyy HH:mm:ss.ffff") + " " + queueList[0]);
+                    file.WriteLine(DateTime.Now.ToString("dd/MM/yyyy HH:mm:ss.ffff") + " " + message);
                     file.Close();
                     // The message leaves the queue only after it was written; if writing throws,
                     // it stays at index 0 and the thread ends silently.
-                    queueList.RemoveAt(0);
+                    lock (queueList) queueList.RemoveAt(0);
                 }                
             }
             catch { }
@@ -109,21 +120,23 @@ namespace BralaRo.Source
         /// <param name="Message">Messaggio da registrare all'interno del log</param>
         public static void Writelog(string Message)
         {
-            // The shared list is touched here and by the writer thread without a lock.
-            queueList.Add(Message);
-            if (mainThread == null)
+            lock (queueList)
             {
-                mainThread = new Thread(MainThreadSource);
-                mainThread.Start();
-            }
-            else
-            {
-                // A thread is started only when none is running; one that is still alive will pick
-                // up the new message in its loop.
-                if (!(mainThread.IsAlive))
+                queueList.Add(Message);
+                if (mainThread == null)
                 {
                     mainThread = new Thread(MainThreadSource);
                     mainThread.Start();
+                }
+                else
+                {
+                    // A thread is started only when none is running; one that is still alive will pick
+                    // up the new message in its loop.
+                    if (!(mainThread.IsAlive))
+                    {
+                        mainThread = new Thread(MainThreadSource);
+                        mainThread.Start();
+                    }
                 }
             }
         }
