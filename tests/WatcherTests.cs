@@ -123,6 +123,7 @@ namespace BralaRo.Tests
         public void CancelThroughAnnullaGivesTheMoneyBack()
         {
             using Till till = new Till();
+            int logged = Till.Log().Length;
             till.Write("subtotale.txt", "20.00");
             Till.WaitFor(() => till.Raised("TRANSACTION_START"));
             till.Device.Insert(500);
@@ -134,6 +135,11 @@ namespace BralaRo.Tests
             Assert.False(till.Exists("annulla.txt"));
             Assert.True(till.Exists("subtotale.txt"));
             Assert.Equal(5, till.Levels()[500]);
+            // The lines come in order, so once the mark is written so is every line before it.
+            string mark = "Cancel test " + Guid.NewGuid();
+            LogWriter.Writelog(mark);
+            Till.WaitFor(() => Till.Log().Contains(mark));
+            Assert.DoesNotContain("CancelTransaction failed", Till.Log().Substring(logged));
         }
 
         [Fact]

@@ -28,7 +28,7 @@ namespace BralaRo.Source
         private FileSystemWatcher fileWatcher;
         private SolvanoCommand command;
         private readonly object sync = new object();
-        private bool transactionOpen, disposed;
+        private bool transactionOpen, cancelled, disposed;
         private int docNumber;
         /// <summary>
         /// Last write time of the last subtotale.txt read, so that the several events of one
@@ -118,7 +118,8 @@ namespace BralaRo.Source
             {
                 lock (sync)
                 {
-                    if (transactionOpen && !command.CancelTransaction())
+                    // One write of annulla.txt raises several events: the cancel is sent until the device takes one.
+                    if (transactionOpen && !cancelled && !(cancelled = command.CancelTransaction()))
                         LogWriter.Writelog("CancelTransaction failed");
                 }
             }
@@ -148,15 +149,16 @@ namespace BralaRo.Source
                     LogWriter.Writelog(ex.Message);
                     return;
                 }
-                if (written == lastSubtotale)
+                // An empty read comes before the till's text: the event that follows reads it.
+                if (text.Length == 0 || written == lastSubtotale)
                     return;
+                lastSubtotale = written;
                 if (!decimal.TryParse(text.Replace(',', '.'), NumberStyles.Number, CultureInfo.InvariantCulture, out decimal euros))
                 {
                     LogWriter.Writelog("Invalid amount in subtotale.txt: " + text);
                     return;
                 }
                 int amount = (int)Math.Round(euros * 100);
-                lastSubtotale = written;
 
                 if (Global.Settings.BlockCoinRecycleHigh > 0 && CoinRecycleLevel() >= Global.Settings.BlockCoinRecycleHigh)
                 {
@@ -239,7 +241,7 @@ namespace BralaRo.Source
         private void EndTransaction(bool Started, int NotDispensed)
         {
             lock (sync)
-                transactionOpen = false;
+                transactionOpen = cancelled = false;
 
             if (NotDispensed > 0)
             {
