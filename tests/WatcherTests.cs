@@ -7,6 +7,7 @@ using System.Net;
 using System.Net.Sockets;
 using System.Text;
 using System.Threading;
+using System.Threading.Tasks;
 using BralaRo.Source;
 using BralaRo.Stubs;
 using Xunit;
@@ -251,6 +252,7 @@ namespace BralaRo.Tests
             Func<List<string>> logged = () => Till.Log().Split('\n').Where(l => l.Contains(run)).Select(l => l.Substring(l.IndexOf(run))).ToList();
             Till.WaitFor(() => logged().Distinct().Count() == 4000);
             Assert.Equal(4000, logged().Count);
+
         }
 
         [Fact]
@@ -299,6 +301,32 @@ namespace BralaRo.Tests
             Assert.Empty(coins);
             device.Join();
             listener.Stop();
+        }
+
+        [Fact]
+        public void AReplyInPartsIsReadWholeAndASilentDeviceTimesOut()
+        {
+            Global.Settings = new SolvanoSettings { TcpKey = "test-key" };
+            using TcpListener listener = new TcpListener(IPAddress.Loopback, 50100);
+            listener.Start();
+            new Thread(() =>
+            {
+                using TcpClient client = listener.AcceptTcpClient();
+                client.GetStream().ReadExactly(new byte[24], 0, 24);
+                byte[] reply = Frame(Encoding.ASCII.GetBytes("010001" + "00100020:"));
+                client.GetStream().Write(reply, 0, 10);
+                Thread.Sleep(200);
+                client.GetStream().Write(reply, 10, reply.Length - 10);
+            }).Start();
+            List<ChannelData> coins = null;
+            Assert.True(new SolvanoCommand(IPAddress.Loopback, 50100).GetCoinList(ref coins, false));
+            Assert.Equal(20, coins.Single().Level);
+
+            // The device takes the command and never answers.
+            Task<bool> start = Task.Run(() => new SolvanoCommand(IPAddress.Loopback, 50100).StartTransaction(100, 0x3A, 1));
+            using TcpClient silent = listener.AcceptTcpClient();
+            Assert.True(start.Wait(TimeSpan.FromSeconds(10)), "timed out");
+            Assert.False(start.Result);
         }
 
         /// <summary>

@@ -34,6 +34,8 @@ namespace BralaRo.Source
             try
             {
                 NetworkStream ns = Client.GetStream();
+                // A device that stops answering fails the command after 5 s instead of holding semCmd.
+                ns.ReadTimeout = 5000;
 
                 //Transmit
                 byte[] bytes = Cmd.GetMessage();
@@ -41,10 +43,11 @@ namespace BralaRo.Source
 
                 //Ricezione
                 byte[] rxData = new byte[4096];
-                int rxLength = 0;
-                // A single Read is taken as the whole response. If the device's reply arrives in
-                // several TCP segments, only the first part is parsed.
-                rxLength = ns.Read(rxData, 0, rxData.Length);
+                int rxLength = 0, read;
+                // The reply may come in several TCP segments: reading goes on until the frame's
+                // length byte is in and the whole frame (length byte - 9 bytes) has come, or the device closes.
+                while ((rxLength < 4 || rxLength < rxData[3] - 9) && (read = ns.Read(rxData, rxLength, rxData.Length - rxLength)) > 0)
+                    rxLength += read;
 
                 Response = new Response(rxData, rxLength);
                 if (Response.ResponseStatus == Response.Status.OK)
