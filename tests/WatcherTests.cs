@@ -77,13 +77,14 @@ namespace BralaRo.Tests
             }
         }
 
+        public static string LogFile() => Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData) + "\\" + Process.GetCurrentProcess().ProcessName
+                                        + "\\Log" + "//" + DateTime.Now.ToString("yyyy-MM-dd") + ".txt";
+
         public static string Log()
         {
-            string file = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData) + "\\" + Process.GetCurrentProcess().ProcessName
-                        + "\\Log" + "//" + DateTime.Now.ToString("yyyy-MM-dd") + ".txt";
             try
             {
-                using (StreamReader reader = new StreamReader(new FileStream(file, FileMode.Open, FileAccess.Read, FileShare.ReadWrite)))
+                using (StreamReader reader = new StreamReader(new FileStream(LogFile(), FileMode.Open, FileAccess.Read, FileShare.ReadWrite)))
                     return reader.ReadToEnd();
             }
             catch (IOException) { return ""; }
@@ -253,6 +254,12 @@ namespace BralaRo.Tests
             Till.WaitFor(() => logged().Distinct().Count() == 4000);
             Assert.Equal(4000, logged().Count);
 
+            // A reader that keeps the file open, sharing it, holds the lines back for a while only.
+            using (new FileStream(Till.LogFile(), FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
+            {
+                LogWriter.Writelog(run + " read");
+                Till.WaitFor(() => Till.Log().Contains(run + " read"));
+            }
         }
 
         [Fact]

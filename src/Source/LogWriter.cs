@@ -69,9 +69,10 @@ namespace BralaRo.Source
                     {   
                         //Se il log file esiste lo apro                        
                         FileInfo f = new FileInfo(Folder + "//" + FileName);
-                        // Waits while another writer holds the file exclusively; with no timeout,
-                        // a file held forever keeps this thread spinning in 100 ms steps.
-                        while (IsLogFileLocked(f))
+                        // Waits up to 5 s, in 100 ms steps, while another handle holds the file; then
+                        // it appends all the same, and a file held exclusively throws to the outer catch.
+                        int tries = 0;
+                        while (IsLogFileLocked(f) && tries++ < 50)
                         {
                             Thread.Sleep(100);
                         }
