@@ -146,14 +146,11 @@ namespace BralaRo
                         if (Global.Settings.PaymentWindow == false)
                             break;
 
-                        // Checked here, outside the dispatched lambda, on whatever thread raised
-                        // the event.
-                        if (this.paymentWindow == null)
-                            break;
-
                         this.Dispatcher.BeginInvoke(new Action(() =>
                         {
-                            this.paymentWindow.Close();
+                            // Checked on the UI thread, after the start's lambda that creates the window.
+                            if (this.paymentWindow != null)
+                                this.paymentWindow.Close();
                         }));
 
                         break;

@@ -116,9 +116,8 @@ namespace BralaRo
                     // 0 lets the system pick a free source port.
                     var remoteEP = new IPEndPoint(unicastAddress.Address, 0);
                     var sendToEP = new IPEndPoint(IPAddress.Broadcast, 50100);
-                    var client = new PersonalUdpClient(remoteEP);
-                    client.Send(byteReceivServerModesage, byteReceivServerModesage.Length, sendToEP);
-                    client.Close();
+                    using (var client = new PersonalUdpClient(remoteEP))
+                      client.Send(byteReceivServerModesage, byteReceivServerModesage.Length, sendToEP);
                   }
                 }
               }
@@ -181,9 +180,8 @@ namespace BralaRo
     {
       try
       {
-        var ping = new Ping();
         var address = IPAddress.Parse(Tb_IpAddress.Text);
-        if (ping.Send(address).Status == IPStatus.Success)
+        if (Utilities.IsDeviceConnected(address))
         {
           Global.Settings.IpAddress = IPAddress.Parse(address.ToString()).ToString();
           Global.Settings.SaveSettings();

@@ -107,14 +107,14 @@ namespace BralaRo.GuiTranslation
                     Tb_DisconnetSolvanoMessage = "Trennen Sie bitte Solvano" + Environment.NewLine + "um diese Seite zu visualisieren";
                     Cb_StrPaymentEncrypted = "Zahlung verschlüsselt";
                     Cb_StrPaymentWindow = "Zahlungsfenster";
-                    Cb_StrRejectNegativeAmount = "Rechazar cantidades negativas";
+                    Cb_StrRejectNegativeAmount = "Negative Beträge ablehnen";
                     Cb_StrConfirmClosing = "Schließen Sie die Bestätigung";
                     Cb_StrNotifyNotDispensed = "Benachrichtigung nicht ausgegeben";
                     Cb_StrDeleteSubtotaleBeforeDispensing = "Delete subtotale.txt before dispensing";
                     Cb_StrNotifyCenter = "Benachrichtigungscenter";
                     Btn_Cancel = "Stornieren";
                     Btn_Save = "Sparen";
-                    Btn_SelectFolder = "Sélectionner";
+                    Btn_SelectFolder = "Auswählen";
                     Str_DelayDeletingSubtotale = "Warten auf das Löschen der subtotale.txt (ms)";
                     Cb_DeleteAnnullaAtTransactionEnd = "Löschen Sie die Datei annulla.txt am Ende der Transaktion";
                     Str_AlertCoinRecycleHigh = "Alarmmünze recyceln voll";

@@ -66,6 +66,7 @@ namespace BralaRo.Source
             catch (Exception e)
             {
                 LogWriter.Writelog(e.Message);
+                DisconnectToClient();
                 return false;
             }
         }
@@ -83,6 +84,7 @@ namespace BralaRo.Source
             catch (Exception e)
             {
                 LogWriter.Writelog(e.Message);
+                DisconnectToClient();
                 return false;
             }
 

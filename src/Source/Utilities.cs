@@ -169,11 +169,11 @@ namespace BralaRo.Source
         {
             try
             {
-                Ping pingDevice = new Ping();
                 // Uses Ping's default timeout; any exception, such as a null address, counts as
                 // not connected.
-                if (pingDevice.Send(Ip).Status == IPStatus.Success)                
-                    return true;                
+                using (Ping pingDevice = new Ping())
+                    if (pingDevice.Send(Ip).Status == IPStatus.Success)
+                        return true;
                 return false;
             }
             catch (Exception)
@@ -219,9 +219,8 @@ namespace BralaRo.Source
                                         {
                                             // A failure on one address is logged and the loop goes
                                             // on with the others.
-                                            PersonalUdpClient client = new PersonalUdpClient(localEndPoint);
-                                            client.Send(sendbuf, sendbuf.Length, broadcastEndPoint);
-                                            client.Close();
+                                            using (PersonalUdpClient client = new PersonalUdpClient(localEndPoint))
+                                                client.Send(sendbuf, sendbuf.Length, broadcastEndPoint);
                                         }
                                         catch (Exception e1) { LogWriter.Writelog(e1.Message); }
                                     }
@@ -269,9 +268,8 @@ namespace BralaRo.Source
                                         IPEndPoint broadcastEndPoint = new IPEndPoint(IPAddress.Broadcast, 50100);
                                         try
                                         {
-                                            PersonalUdpClient client = new PersonalUdpClient(localEndPoint);
-                                            client.Send(sendbuf, sendbuf.Length, broadcastEndPoint);
-                                            client.Close();
+                                            using (PersonalUdpClient client = new PersonalUdpClient(localEndPoint))
+                                                client.Send(sendbuf, sendbuf.Length, broadcastEndPoint);
                                         }
                                         catch (Exception e1) { LogWriter.Writelog(e1.Message); }
                                     }
