@@ -7,7 +7,6 @@ using System.Net;
 using System.Net.Sockets;
 using System.Text;
 using System.Threading;
-using System.Threading.Tasks;
 using BralaRo.Source;
 using BralaRo.Stubs;
 using Xunit;
@@ -330,10 +329,12 @@ namespace BralaRo.Tests
             Assert.Equal(20, coins.Single().Level);
 
             // The device takes the command and never answers.
-            Task<bool> start = Task.Run(() => new SolvanoCommand(IPAddress.Loopback, 50100).StartTransaction(100, 0x3A, 1));
+            bool started = true;
+            Thread start = new Thread(() => started = new SolvanoCommand(IPAddress.Loopback, 50100).StartTransaction(100, 0x3A, 1));
+            start.Start();
             using TcpClient silent = listener.AcceptTcpClient();
-            Assert.True(start.Wait(TimeSpan.FromSeconds(10)), "timed out");
-            Assert.False(start.Result);
+            Assert.True(start.Join(TimeSpan.FromSeconds(10)), "timed out");
+            Assert.False(started);
         }
 
         /// <summary>
