@@ -15,7 +15,7 @@ namespace BralaRo
 { public partial class SolvanoSearching : Window
   {
     UdpClient client = null;
-    bool suspendSearching, keepAvileThread;
+    bool suspendSearching, keepAliveThread;
     Thread listenerServerThread = null;
     Thread broadcastServerThread = null;
     /// <summary>
@@ -26,15 +26,13 @@ namespace BralaRo
     {
       public PersonalUdpClient() : base()
       {
-        System.Net.Sockets.Socket socket = Client;
-        socket.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.Broadcast, 1);
-        socket.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.DontRoute, 1);
+        Client.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.Broadcast, 1);
+        Client.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.DontRoute, 1);
       }
       public PersonalUdpClient(IPEndPoint ipLocalEndPoint) : base(ipLocalEndPoint)
       {
-        System.Net.Sockets.Socket socket = Client;
-        socket.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.Broadcast, 1);
-        socket.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.DontRoute, 1);
+        Client.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.Broadcast, 1);
+        Client.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.DontRoute, 1);
       }
     }
     void InitializerThreadSource()
@@ -56,7 +54,7 @@ namespace BralaRo
         {
           var remoteListener = new IPEndPoint(IPAddress.Any, 50100);
           client = new UdpClient(50100);
-          while (keepAvileThread)
+          while (keepAliveThread)
           {
             // While the settings dialog is open, this polls every 250 ms. Receive blocks until a
             // datagram arrives, so a pause takes effect only after the next datagram.
@@ -65,10 +63,10 @@ namespace BralaRo
             {
               {
                 // Window_Closing closes this client, which makes this call throw. The inner catch
-                // logs the error, and the loop then ends because keepAvileThread is already false.
-                byte[] receivServerModesage = client.Receive(ref remoteListener);
+                // logs the error, and the loop then ends because keepAliveThread is already false.
+                byte[] receivedMessage = client.Receive(ref remoteListener);
                 var senderAddress = remoteListener.Address;
-                if (Encoding.ASCII.GetString(receivServerModesage) == "Hello")
+                if (Encoding.ASCII.GetString(receivedMessage) == "Hello")
                   Dispatcher.BeginInvoke(new Action(() =>
                     {
                       bool found = false;
@@ -81,11 +79,11 @@ namespace BralaRo
                     }));
               }
             }
-            catch (Exception ex0) { LogWriter.Writelog(ex0.Message); }
+            catch (Exception ex) { LogWriter.Writelog(ex.Message); }
           }
         }
       }
-      catch (Exception ex1) { LogWriter.Writelog(ex1.Message); }
+      catch (Exception ex) { LogWriter.Writelog(ex.Message); }
     }
     /// <summary>
     /// Runs one discovery round per second. Only up Ethernet or Wi-Fi interfaces are used, as
@@ -95,8 +93,8 @@ namespace BralaRo
     /// </summary>
     void BroadcastServerThreadSource()
     {
-      var byteReceivServerModesage = Encoding.ASCII.GetBytes("Solvano Payment Service");
-      while (keepAvileThread)
+      var searchMessage = Encoding.ASCII.GetBytes("Solvano Payment Service");
+      while (keepAliveThread)
       {
         if (suspendSearching) { Thread.Sleep(250); continue; }
         foreach (NetworkInterface ni in NetworkInterface.GetAllNetworkInterfaces())
@@ -114,10 +112,10 @@ namespace BralaRo
                   {
                     // Binding to the local address sends the broadcast out of that interface. Port
                     // 0 lets the system pick a free source port.
-                    var remoteEP = new IPEndPoint(unicastAddress.Address, 0);
-                    var sendToEP = new IPEndPoint(IPAddress.Broadcast, 50100);
-                    using (var client = new PersonalUdpClient(remoteEP))
-                      client.Send(byteReceivServerModesage, byteReceivServerModesage.Length, sendToEP);
+                    var localEndPoint = new IPEndPoint(unicastAddress.Address, 0);
+                    var broadcastEndPoint = new IPEndPoint(IPAddress.Broadcast, 50100);
+                    using (var client = new PersonalUdpClient(localEndPoint))
+                      client.Send(searchMessage, searchMessage.Length, broadcastEndPoint);
                   }
                 }
               }
@@ -137,16 +135,16 @@ namespace BralaRo
       // Both flags must be set before the listener thread starts; otherwise its loop exits at
       // once.
       suspendSearching = false;
-      keepAvileThread = true;
+      keepAliveThread = true;
       if (Global.Settings.DeviceIp != null)
       {
         Tb_IpAddress.Text = Global.Settings.DeviceIp.ToString();
       }
-      var x = new GuiTranslation.SolvanoSearching();
-      Lbl_IpAddressString.Content= x.Lbl_IpAddressString;          
-      Btn_ConnectContent.Text=x.Btn_Connect;
-      Btn_SettingsContent.Text=x.Btn_Settings;
-      Btn_StartSearching.Content=x.Btn_StartSearching;
+      var guiTranslation = new GuiTranslation.SolvanoSearching();
+      Lbl_IpAddressString.Content= guiTranslation.Lbl_IpAddressString;          
+      Btn_ConnectContent.Text=guiTranslation.Btn_Connect;
+      Btn_SettingsContent.Text=guiTranslation.Btn_Settings;
+      Btn_StartSearching.Content=guiTranslation.Btn_StartSearching;
       // Only the listener starts here. Broadcasting starts only from Btn_StartSearching.
       new Thread(InitializerThreadSource) { IsBackground = true }.Start();
     }
@@ -154,7 +152,7 @@ namespace BralaRo
     {
       // Clearing the flag first makes both loops exit once unblocked. If the listener has not yet
       // created client, Close throws and the error is logged.
-      keepAvileThread = false;
+      keepAliveThread = false;
       try { client.Close(); }
       catch (Exception ex) { LogWriter.Writelog(ex.Message); }
       try
@@ -183,7 +181,7 @@ namespace BralaRo
         var address = IPAddress.Parse(Tb_IpAddress.Text);
         if (Utilities.IsDeviceConnected(address))
         {
-          Global.Settings.IpAddress = IPAddress.Parse(address.ToString()).ToString();
+          Global.Settings.IpAddress = address.ToString();
           Global.Settings.SaveSettings();
           SolvanoConnectedWindow connected = new SolvanoConnectedWindow();
           connected.Show();
