@@ -55,7 +55,6 @@ namespace BralaRo.Source
         public static void DigitalizeAndConvertToASCII(int Amount, ref byte[] Data, int Offset, int Length)
         {
             //Digitalizzo l'importo
-            int value = Amount;
             // The field is fixed width and padded on the left with '0'.
             byte[] array = new byte[Length];
             for (int i = 0; i < array.Length; i++)
@@ -67,18 +66,17 @@ namespace BralaRo.Source
             // "34".
             for (int i = array.Length - 1; i >= 0; i--)
             {
-                int amount = value % 10;                
+                int digit = Amount % 10;                
                 // A negative Amount gives a negative remainder here, which produces bytes below
                 // '0'; callers should pass values of 0 or more.
-                array[i] = (byte)(array[i] + amount);
-                value = value / 10;                                       
+                array[i] = (byte)(array[i] + digit);
+                Amount = Amount / 10;                                       
             }                        
             //Converto l'importo                    
-            int e = Offset;
             for (int i = 0; i < Length; i++)
             {
                 // Data must have at least Offset + Length bytes or this throws.
-                Data[e++] = array[i];
+                Data[Offset + i] = array[i];
             }                
         }
 
@@ -100,7 +98,7 @@ namespace BralaRo.Source
             {
                 // XOR of each byte starting from Seed; with Seed 0 and bytes 0x01, 0x03 the result
                 // is 0x02.
-                result ^= p[(int)Offset + (int)i];
+                result ^= p[Offset + i];
                 i++;
             } while (i < Len);
             return result;
@@ -117,19 +115,19 @@ namespace BralaRo.Source
         public static byte[] CalculateHMac(byte[] Password, byte[] BytesToSign, int Index, int Len)
         {
             HMACSHA256 hmacsha256 = new HMACSHA256(Password);
-            byte[] array = hmacsha256.ComputeHash(BytesToSign, Index, Len);
+            byte[] hash = hmacsha256.ComputeHash(BytesToSign, Index, Len);
             // Only the last 8 bytes of the 32-byte SHA-256 HMAC are kept.
-            byte[] array2 = new byte[8];
-            Array.Copy(array, array.Length - 8, array2, 0, 8);
-            byte[] array3 = new byte[16];
+            byte[] lastBytes = new byte[8];
+            Array.Copy(hash, hash.Length - 8, lastBytes, 0, 8);
+            byte[] hexHMac = new byte[16];
             for (int i = 0; i < 8; i++)
             {
                 // Each byte becomes two uppercase hex ASCII characters, high nibble first; 0xA7
                 // gives 'A','7', so the result is always 16 bytes.
-                array3[i * 2 + 1] = (byte)"0123456789ABCDEF"[(int)(array2[i] & 15)];
-                array3[i * 2] = (byte)"0123456789ABCDEF"[(int)(array2[i] >> 4 & 15)];
+                hexHMac[i * 2 + 1] = (byte)"0123456789ABCDEF"[lastBytes[i] & 15];
+                hexHMac[i * 2] = (byte)"0123456789ABCDEF"[lastBytes[i] >> 4 & 15];
             }
-            return array3;
+            return hexHMac;
         }
 
         /// <summary>
@@ -240,7 +238,7 @@ namespace BralaRo.Source
         /// </summary>
         public static void SetTrustedModeStatic(string IpAddress, string SubnetMask, string DefaultGateway)
         {
-            Thread DHCPThread = new Thread(new ThreadStart(delegate
+            Thread StaticThread = new Thread(new ThreadStart(delegate
             {
                 // Parameters are concatenated as given, with no format check, into both the log
                 // and the command.
@@ -264,7 +262,7 @@ namespace BralaRo.Source
                                     {
                                         // Binds to port 0 so the system chooses a free source port
                                         // for each send.
-                                        IPEndPoint localEndPoint = new IPEndPoint(IPAddress.Parse(ip.Address.ToString()), 0);
+                                        IPEndPoint localEndPoint = new IPEndPoint(ip.Address, 0);
                                         IPEndPoint broadcastEndPoint = new IPEndPoint(IPAddress.Broadcast, 50100);
                                         try
                                         {
@@ -280,8 +278,8 @@ namespace BralaRo.Source
                 }
                 catch (Exception ex) { LogWriter.Writelog(ex.Message); }
             }));
-            DHCPThread.IsBackground = true;
-            DHCPThread.Start();
+            StaticThread.IsBackground = true;
+            StaticThread.Start();
         }
 
         /// <summary>
@@ -292,17 +290,15 @@ namespace BralaRo.Source
             public PersonalUdpClient()
                 : base()
             {
-                UdpClient client = this;
-                client.Client.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.Broadcast, 1);
+                Client.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.Broadcast, 1);
                 // DontRoute keeps datagrams on directly attached networks.
-                client.Client.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.DontRoute, 1);
+                Client.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.DontRoute, 1);
             }
             public PersonalUdpClient(IPEndPoint ipLocalEndPoint)
                 : base(ipLocalEndPoint)
             {
-                UdpClient client = this;
-                client.Client.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.Broadcast, 1);
-                client.Client.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.DontRoute, 1);
+                Client.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.Broadcast, 1);
+                Client.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.DontRoute, 1);
             }
         }
         #endregion
