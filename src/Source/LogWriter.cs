@@ -25,12 +25,12 @@ namespace BralaRo.Source
         /// <summary>
         /// Thread utilizzato per scrivere nel file i messaggi contenuti in queueList
         /// </summary>
-        private static Thread mainThread;
+        private static Thread writerThread;
 
         /// <summary>
         /// Thread sorgente buono per scrivere nel file di log
         /// </summary>
-        private static void MainThreadSource()
+        private static void WriterThreadSource()
         {
             try
             {                
@@ -53,7 +53,7 @@ namespace BralaRo.Source
                     {
                         if (queueList.Count == 0)
                         {
-                            mainThread = null;
+                            writerThread = null;
                             return;
                         }
                         message = queueList[0];
@@ -124,19 +124,19 @@ namespace BralaRo.Source
             lock (queueList)
             {
                 queueList.Add(Message);
-                if (mainThread == null)
+                if (writerThread == null)
                 {
-                    mainThread = new Thread(MainThreadSource);
-                    mainThread.Start();
+                    writerThread = new Thread(WriterThreadSource);
+                    writerThread.Start();
                 }
                 else
                 {
                     // A thread is started only when none is running; one that is still alive will pick
                     // up the new message in its loop.
-                    if (!(mainThread.IsAlive))
+                    if (!writerThread.IsAlive)
                     {
-                        mainThread = new Thread(MainThreadSource);
-                        mainThread.Start();
+                        writerThread = new Thread(WriterThreadSource);
+                        writerThread.Start();
                     }
                 }
             }
