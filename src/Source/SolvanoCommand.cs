@@ -445,21 +445,21 @@ namespace BralaRo.Source
                 int pos = 0;
                 // The header is a 2-character record count followed by a 4-character multiplier.
                 // Records of 9 bytes start at offset 6.
-                int numberOfBytesInQuantity = Utilities.NumerizeAndConvertFromASCII(Response.ResponseData, pos, 2);
+                int channelCount = Utilities.NumerizeAndConvertFromASCII(Response.ResponseData, pos, 2);
                 pos += 2;
-                int numberOfBytesForDivider = Utilities.NumerizeAndConvertFromASCII(Response.ResponseData, pos, 4);
+                int multiplier = Utilities.NumerizeAndConvertFromASCII(Response.ResponseData, pos, 4);
                 pos += 4;
 
                 // This rejects any count that needs more bytes than were received. For example, a
                 // count of 2 needs 6 + 2 * 9 = 24 bytes.
-                if (numberOfBytesInQuantity < 0 || numberOfBytesInQuantity > (Response.ResponseData.Length - pos) / 9)
+                if (channelCount < 0 || channelCount > (Response.ResponseData.Length - pos) / 9)
                     return false;
 
-                for (int i = 0; i < numberOfBytesInQuantity; ++i)
+                for (int i = 0; i < channelCount; ++i)
                 {
                     // Each raw 4-digit value is scaled by the header multiplier. A raw 0050 with a
                     // multiplier of 0010 gives 500.
-                    int Value = Utilities.NumerizeAndConvertFromASCII(Response.ResponseData, pos, 4) * numberOfBytesForDivider;
+                    int Value = Utilities.NumerizeAndConvertFromASCII(Response.ResponseData, pos, 4) * multiplier;
                     pos += 4;
 
                     int Level = Utilities.NumerizeAndConvertFromASCII(Response.ResponseData, pos, 4);
@@ -514,17 +514,17 @@ namespace BralaRo.Source
                 // Parsing is the same as for the coin list: a 2-character count, a 4-character
                 // multiplier, then 9-byte records made of a 4-digit value, a 4-digit level and a
                 // currency byte.
-                int numberOfBytesInQuantity = Utilities.NumerizeAndConvertFromASCII(Response.ResponseData, pos, 2);
+                int channelCount = Utilities.NumerizeAndConvertFromASCII(Response.ResponseData, pos, 2);
                 pos += 2;
-                int numberOfBytesForDivider = Utilities.NumerizeAndConvertFromASCII(Response.ResponseData, pos, 4);
+                int multiplier = Utilities.NumerizeAndConvertFromASCII(Response.ResponseData, pos, 4);
                 pos += 4;
 
-                if (numberOfBytesInQuantity < 0 || numberOfBytesInQuantity > (Response.ResponseData.Length - pos) / 9)
+                if (channelCount < 0 || channelCount > (Response.ResponseData.Length - pos) / 9)
                     return false;
 
-                for (int i = 0; i < numberOfBytesInQuantity; ++i)
+                for (int i = 0; i < channelCount; ++i)
                 {
-                    int Value = Utilities.NumerizeAndConvertFromASCII(Response.ResponseData, pos, 4) * numberOfBytesForDivider;
+                    int Value = Utilities.NumerizeAndConvertFromASCII(Response.ResponseData, pos, 4) * multiplier;
                     pos += 4;
 
                     int Level = Utilities.NumerizeAndConvertFromASCII(Response.ResponseData, pos, 4);
@@ -574,17 +574,17 @@ namespace BralaRo.Source
                 int pos = 0;
                 // The stacker reply uses the same count, multiplier and 9-byte record layout as
                 // the coin and note replies.
-                int numberOfBytesInQuantity = Utilities.NumerizeAndConvertFromASCII(Response.ResponseData, pos, 2);
+                int channelCount = Utilities.NumerizeAndConvertFromASCII(Response.ResponseData, pos, 2);
                 pos += 2;
-                int numberOfBytesForDivider = Utilities.NumerizeAndConvertFromASCII(Response.ResponseData, pos, 4);
+                int multiplier = Utilities.NumerizeAndConvertFromASCII(Response.ResponseData, pos, 4);
                 pos += 4;
 
-                if (numberOfBytesInQuantity < 0 || numberOfBytesInQuantity > (Response.ResponseData.Length - pos) / 9)
+                if (channelCount < 0 || channelCount > (Response.ResponseData.Length - pos) / 9)
                     return false;
 
-                for (int i = 0; i < numberOfBytesInQuantity; ++i)
+                for (int i = 0; i < channelCount; ++i)
                 {
-                    int Value = Utilities.NumerizeAndConvertFromASCII(Response.ResponseData, pos, 4) * numberOfBytesForDivider;
+                    int Value = Utilities.NumerizeAndConvertFromASCII(Response.ResponseData, pos, 4) * multiplier;
                     pos += 4;
 
                     int Level = Utilities.NumerizeAndConvertFromASCII(Response.ResponseData, pos, 4);
@@ -814,7 +814,7 @@ namespace BralaRo.Source
                         // The CRC check runs last, so a frame that fails both checks reports
                         // CRC_ERROR. Either failure replaces the device's own status, so
                         // SendMessage treats the frame as not OK.
-                        if (!ISHMacValid())
+                        if (!IsHMacValid())
                             ResponseStatus = Status.HMAC_ERROR;
                         if (!IsCrcValid())
                             ResponseStatus = Status.CRC_ERROR;
@@ -827,7 +827,7 @@ namespace BralaRo.Source
                 }
             }
 
-            private bool ISHMacValid()
+            private bool IsHMacValid()
             {
                 try
                 {
