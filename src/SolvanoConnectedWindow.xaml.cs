@@ -109,12 +109,12 @@ namespace BralaRo
         {
             // Taken before the modal dialog, so the watcher is re-initialized only when the
             // directory actually changed.
-            string directoryDefault = Global.Settings.Directory;
+            string previousDirectory = Global.Settings.Directory;
 
             SolvanoSettingWindow solvanoSetting = new SolvanoSettingWindow();
             solvanoSetting.ShowDialog();
 
-            if (Global.Settings.Directory != directoryDefault)
+            if (Global.Settings.Directory != previousDirectory)
             {
                 this.watcher.Initialize();
             }

@@ -42,19 +42,19 @@ namespace BralaRo
                     // Captured once; later changes to Global.Requested are not shown.
                     int requested = Global.Requested;
                     // -1 forces the first refresh even when PaidAmount is still 0.
-                    int lastInsertedCoin = -1;
+                    int lastPaidAmount = -1;
                     while (Global.TransactionStatus != 'Q')
                     {
-                        if (Global.PaidAmount != lastInsertedCoin)
+                        if (Global.PaidAmount != lastPaidAmount)
                         {
-                            lastInsertedCoin = Global.PaidAmount;
+                            lastPaidAmount = Global.PaidAmount;
                             //necessito di un controllo per la gui thread
                             bool wait_dispatcher = true;
-                            // The lambda reads lastInsertedCoin by reference. The wait below keeps
+                            // The lambda reads lastPaidAmount by reference. The wait below keeps
                             // the worker from changing it before the UI has shown it.
                             this.Dispatcher.BeginInvoke(new Action(() =>
                             {
-                                this.tbSaldato.Text = lastInsertedCoin.FormatToCurrency();
+                                this.tbSaldato.Text = lastPaidAmount.FormatToCurrency();
                                 this.tbTotale.Text = requested.FormatToCurrency();
                                 wait_dispatcher = false;
                             }));

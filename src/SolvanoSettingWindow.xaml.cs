@@ -214,9 +214,9 @@ namespace BralaRo
             {
                 // Every child must be a StackPanel holding StackPanels. Any other control fails
                 // the cast, and the outer catch ends the whole scan.
-                foreach (StackPanel spPrif in Sp_NotesChannelMin.Children)
+                foreach (StackPanel spRow in Sp_NotesChannelMin.Children)
                 {
-                    foreach (StackPanel spSub in spPrif.Children)
+                    foreach (StackPanel spSub in spRow.Children)
                     {
                         // Only the inner panel that holds the TextBox carries a Tag. The label
                         // panel has none and is passed over.
@@ -229,15 +229,15 @@ namespace BralaRo
                             {
                                 int value = int.Parse(spSub.Tag.ToString());
 
-                                for (int i1 = 0; i1 < Global.Settings.AlertMinNotesChannel.Count; i1++)
+                                for (int i = 0; i < Global.Settings.AlertMinNotesChannel.Count; i++)
                                 {
-                                    if (value == Global.Settings.AlertMinNotesChannel[i1].Value)
+                                    if (value == Global.Settings.AlertMinNotesChannel[i].Value)
                                     {
                                         // An empty box leaves the stored level as it was, so
                                         // clearing the box on focus does not zero it.
                                         if ((spSub.Children[0] as TextBox).Text != "")
                                         {
-                                            Global.Settings.AlertMinNotesChannel[i1].Level = int.Parse((spSub.Children[0] as TextBox).Text);
+                                            Global.Settings.AlertMinNotesChannel[i].Level = int.Parse((spSub.Children[0] as TextBox).Text);
                                         }
                                         break;
                                     }
@@ -259,9 +259,9 @@ namespace BralaRo
         {
             try
             {
-                foreach (StackPanel spPrif in Sp_CoinsChannelMin.Children)
+                foreach (StackPanel spRow in Sp_CoinsChannelMin.Children)
                 {
-                    foreach (StackPanel spSub in spPrif.Children)
+                    foreach (StackPanel spSub in spRow.Children)
                     {
                         if (spSub.Tag != null)
                         {
@@ -269,13 +269,13 @@ namespace BralaRo
                             {
                                 int value = int.Parse(spSub.Tag.ToString());
 
-                                for (int i1 = 0; i1 < Global.Settings.AlertMinCoinsChannel.Count; i1++)
+                                for (int i = 0; i < Global.Settings.AlertMinCoinsChannel.Count; i++)
                                 {
-                                    if (value == Global.Settings.AlertMinCoinsChannel[i1].Value)
+                                    if (value == Global.Settings.AlertMinCoinsChannel[i].Value)
                                     {
                                         if ((spSub.Children[0] as TextBox).Text != "")
                                         {
-                                            Global.Settings.AlertMinCoinsChannel[i1].Level = int.Parse((spSub.Children[0] as TextBox).Text);
+                                            Global.Settings.AlertMinCoinsChannel[i].Level = int.Parse((spSub.Children[0] as TextBox).Text);
                                         }
                                         break;
                                     }
@@ -297,9 +297,9 @@ namespace BralaRo
         {
             try
             {
-                foreach (StackPanel spPrif in Sp_NotesChannelMax.Children)
+                foreach (StackPanel spRow in Sp_NotesChannelMax.Children)
                 {
-                    foreach (StackPanel spSub in spPrif.Children)
+                    foreach (StackPanel spSub in spRow.Children)
                     {
                         if (spSub.Tag != null)
                         {
@@ -307,13 +307,13 @@ namespace BralaRo
                             {
                                 int value = int.Parse(spSub.Tag.ToString());
 
-                                for (int i1 = 0; i1 < Global.Settings.AlertMaxNotesChannel.Count; i1++)
+                                for (int i = 0; i < Global.Settings.AlertMaxNotesChannel.Count; i++)
                                 {
-                                    if (value == Global.Settings.AlertMaxNotesChannel[i1].Value)
+                                    if (value == Global.Settings.AlertMaxNotesChannel[i].Value)
                                     {
                                         if ((spSub.Children[0] as TextBox).Text != "")
                                         {
-                                            Global.Settings.AlertMaxNotesChannel[i1].Level = int.Parse((spSub.Children[0] as TextBox).Text);
+                                            Global.Settings.AlertMaxNotesChannel[i].Level = int.Parse((spSub.Children[0] as TextBox).Text);
                                         }
                                         break;
                                     }
@@ -335,9 +335,9 @@ namespace BralaRo
         {
             try
             {
-                foreach (StackPanel spPrif in Sp_CoinsChannelMax.Children)
+                foreach (StackPanel spRow in Sp_CoinsChannelMax.Children)
                 {
-                    foreach (StackPanel spSub in spPrif.Children)
+                    foreach (StackPanel spSub in spRow.Children)
                     {
                         if (spSub.Tag != null)
                         {
@@ -345,13 +345,13 @@ namespace BralaRo
                             {
                                 int value = int.Parse(spSub.Tag.ToString());
 
-                                for (int i1 = 0; i1 < Global.Settings.AlertMaxCoinsChannel.Count; i1++)
+                                for (int i = 0; i < Global.Settings.AlertMaxCoinsChannel.Count; i++)
                                 {
-                                    if (value == Global.Settings.AlertMaxCoinsChannel[i1].Value)
+                                    if (value == Global.Settings.AlertMaxCoinsChannel[i].Value)
                                     {
                                         if ((spSub.Children[0] as TextBox).Text != "")
                                         {
-                                            Global.Settings.AlertMaxCoinsChannel[i1].Level = int.Parse((spSub.Children[0] as TextBox).Text);
+                                            Global.Settings.AlertMaxCoinsChannel[i].Level = int.Parse((spSub.Children[0] as TextBox).Text);
                                         }
                                         break;
                                     }
