@@ -98,8 +98,8 @@ namespace BralaRo
             this.closeCall = true;
             Global.DeviceDisconnected = true;
             //Show finestra ricerca
-            SolvanoSearching connect = new SolvanoSearching();
-            connect.Show();
+            SolvanoSearching searching = new SolvanoSearching();
+            searching.Show();
 
             //Close finestra corrente
             this.Close();

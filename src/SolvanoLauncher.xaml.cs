@@ -34,8 +34,8 @@ namespace BralaRo
                 // cancelling the picker ends startup.
                 if (Global.Settings.Language.Equals(SolvanoSettings.Translation.None))
                 {
-                    SolvanoSelectLanguageWindow cmslw = new SolvanoSelectLanguageWindow();
-                    cmslw.ShowDialog();
+                    SolvanoSelectLanguageWindow selectLanguage = new SolvanoSelectLanguageWindow();
+                    selectLanguage.ShowDialog();
 
                     if (Global.Settings.Language.Equals(SolvanoSettings.Translation.None))
                     {
@@ -47,20 +47,20 @@ namespace BralaRo
                 // search view instead of ending the app.
                 if (Utilities.IsDeviceConnected(Global.Settings.DeviceIp))
                 {
-                    SolvanoConnectedWindow cmcw = new SolvanoConnectedWindow();
-                    cmcw.Show();
+                    SolvanoConnectedWindow connected = new SolvanoConnectedWindow();
+                    connected.Show();
                 }
 
                 else
                 {
-                    SolvanoSearching cms = new SolvanoSearching();
-                    cms.Show();
+                    SolvanoSearching searching = new SolvanoSearching();
+                    searching.Show();
                 }
             }
             catch (Exception)
             {
-                SolvanoSearching cms = new SolvanoSearching();
-                cms.Show();
+                SolvanoSearching searching = new SolvanoSearching();
+                searching.Show();
             }
             this.Close();
         }
